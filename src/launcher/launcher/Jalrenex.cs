@@ -631,6 +631,102 @@ namespace Jalrenex
         }
     }
 
+    // <BaseUrl>/manifest.json: the client's files and the newest launcher
+    public class Manifest
+    {
+        public string LauncherVersion, LauncherUrl;
+        public List<string> Keep = new List<string>();              // paths never overwritten
+        public List<ManifestFile> Files = new List<ManifestFile>();
+
+        public static Manifest Parse(string json)
+        {
+            JavaScriptSerializer js = new JavaScriptSerializer();
+            js.MaxJsonLength = int.MaxValue;   // a full client's manifest is large
+            Manifest m = js.Deserialize<Manifest>(json);
+            if (m.Keep == null) m.Keep = new List<string>();
+            if (m.Files == null) m.Files = new List<ManifestFile>();
+            return m;
+        }
+    }
+
+    public class ManifestFile
+    {
+        public string Path = string.Empty;   // relative to the client root, '/' separators
+        public long Size;
+        public string Md5 = string.Empty;    // hex
+    }
+
+    public static class Hash
+    {
+        // md5 of a file as hex; progress (optional) gets the bytes read so far
+        public static string Md5File(string path, Action<long> progress)
+        {
+            using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536))
+            {
+                byte[] buf = new byte[65536];
+                long done = 0;
+                int r;
+                while ((r = fs.Read(buf, 0, buf.Length)) > 0)
+                {
+                    md5.TransformBlock(buf, 0, r, null, 0);
+                    done += r;
+                    if (progress != null) progress(done);
+                }
+                md5.TransformFinalBlock(buf, 0, 0);
+                return BitConverter.ToString(md5.Hash).Replace("-", string.Empty).ToLowerInvariant();
+            }
+        }
+    }
+
+    // md5s of the game folder's files (L2Jalrenex.cache), trusted while size and write time are unchanged
+    public class HashCache
+    {
+        private readonly string _path;
+        private readonly Dictionary<string, string> _items = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);   // path -> size, time, md5
+
+        public HashCache(string path)
+        {
+            _path = path;
+            try
+            {
+                if (File.Exists(path))
+                    foreach (string line in File.ReadAllLines(path))
+                    {
+                        int tab = line.IndexOf('\t');
+                        if (tab > 0) _items[line.Substring(0, tab)] = line.Substring(tab + 1);
+                    }
+            }
+            catch { }
+        }
+
+        private static string Stamp(FileInfo fi)
+        {
+            return fi.Length + "\t" + fi.LastWriteTimeUtc.Ticks + "\t";
+        }
+
+        public string Get(string rel, FileInfo fi)
+        {
+            string v, stamp = Stamp(fi);
+            lock (_items)
+                if (!_items.TryGetValue(rel, out v)) return null;
+            return v.StartsWith(stamp) && v.Length > stamp.Length ? v.Substring(stamp.Length) : null;
+        }
+
+        public void Put(string rel, FileInfo fi, string md5)
+        {
+            lock (_items) _items[rel] = Stamp(fi) + md5;
+        }
+
+        public void Save()
+        {
+            List<string> lines = new List<string>();
+            lock (_items)
+                foreach (KeyValuePair<string, string> e in _items) lines.Add(e.Key + "\t" + e.Value);
+            File.WriteAllLines(_path, lines.ToArray());
+        }
+    }
+
     public class Note
     {
         public volatile Bitmap Img;
@@ -650,6 +746,19 @@ namespace Jalrenex
                 return "update";
             }
         }
+
+        // <BaseUrl>/news.json, an array of notes; a file that can't be read is no news
+        public static List<Note> Load(Config cfg)
+        {
+            try { return new JavaScriptSerializer().Deserialize<List<Note>>(Net.GetText(Config.Combine(cfg.BaseUrl, "news.json"))) ?? new List<Note>(); }
+            catch { return new List<Note>(); }
+        }
+
+        public void LoadImage()
+        {
+            try { if (!string.IsNullOrEmpty(Image)) Img = new Bitmap(new MemoryStream(Net.GetBytes(Image))); }
+            catch { }
+        }
     }
 
     // server online state and player count
@@ -657,5 +766,13 @@ namespace Jalrenex
     {
         public string Players = "–";
         public bool? Login, Game;
+
+        public void Check(Config cfg)
+        {
+            Login = Net.TcpOnline(cfg.LoginHost, cfg.LoginPort);
+            Game = Net.TcpOnline(cfg.GameHost, cfg.GamePort);
+            try { Players = Net.GetText(Config.Combine(cfg.BaseUrl, "online.txt")).Trim(); }
+            catch { }
+        }
     }
 }
