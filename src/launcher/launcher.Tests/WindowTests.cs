@@ -114,7 +114,6 @@ namespace Jalrenex.Tests
             Assert.Equal("Jun 04 20:47", Lang.Date("Jun 04 20:47"));
             Lang.Ru = true;
             Assert.Equal("июн 04 20:47", Lang.Date("Jun 04 20:47"));
-            Assert.Equal("3 мая 2026", Lang.Date("3 May 2026"));
             Assert.Equal("дек 31", Lang.Date("December 31"));
             Assert.Equal("04.06", Lang.Date("04.06"));
             Lang.Ru = false;

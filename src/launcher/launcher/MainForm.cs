@@ -25,7 +25,7 @@ namespace Jalrenex
         public readonly Config Cfg;
         public readonly Updater Updater;
         public readonly ServerStatus Status = new ServerStatus();
-        public List<Note> Notes = new List<Note>();
+        private List<Note> _notes = new List<Note>();
         public readonly FlowLayoutPanel News = new FlowLayoutPanel(), Links = new FlowLayoutPanel();
         public readonly Label LoginLabel = new Label(), GameLabel = new Label(), PlayersLabel = new Label(), DirLabel = new Label(), LeftLabel = new Label(), RightLabel = new Label();
         public readonly ProgressBar Bar = new ProgressBar();
@@ -177,7 +177,7 @@ namespace Jalrenex
 
         private void ShowNotes(List<Note> notes)
         {
-            try { BeginInvoke(new Action(delegate { Notes = notes; ShowNews(); })); }
+            try { BeginInvoke(new Action(delegate { _notes = notes; ShowNews(); })); }
             catch (InvalidOperationException) { }   // the window is already closed
         }
 
@@ -185,7 +185,7 @@ namespace Jalrenex
         {
             News.SuspendLayout();
             News.Controls.Clear();
-            foreach (Note n in Notes)
+            foreach (Note n in _notes)
             {
                 Note note = n;
                 string cat = note.Cat == "event" ? Lang.T("Event", "Событие") : note.Cat == "news" ? Lang.T("News", "Новости") : Lang.T("Update", "Обновление");
