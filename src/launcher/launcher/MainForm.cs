@@ -159,7 +159,7 @@ namespace Jalrenex
 
         private void ShowState()
         {
-            Bar.Value = (int)(Math.Max(0f, Math.Min(1f, Updater.Progress)) * 1000);
+            Bar.Value = (int)(Math.Max(0f, Math.Min(1f, Updater.Progress)) * Bar.Maximum);
             LeftLabel.Text = Updater.Left;
             RightLabel.Text = Updater.Right;
             PlayButton.Enabled = Updater.CanPlay;
